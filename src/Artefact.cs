@@ -42,7 +42,8 @@ namespace ChainPop.Simulation
       a.Radius = piece.Radius;
       a.Center = piece.Center;
       a.Color = GetPieceColor(piece.Type);
-      a.Type = piece.Type == PieceTypes.Mine ? ArtefactType.MineParticle : ArtefactType.ColoredParticle;
+      a.Text = null;
+      a.Type = piece.Type == PieceTypes.Mine ? ArtefactType.Mine : ArtefactType.ColoredParticle;
       // Pieces with no SpaceTime have no birth tick, so their age is reported as ulong.MaxValue.
       a.Age = piece.BornAt == null ? ulong.MaxValue : piece.SpaceTime.Tick - piece.BornAt;
       return a;
@@ -56,6 +57,7 @@ namespace ChainPop.Simulation
       a.Color = particle.Color;
       a.Type = particle.RenderAs;
       a.Text = particle.Text;
+      a.Age = null;
       return a;
     }
 

@@ -22,6 +22,7 @@ namespace ChainPop.Simulation
         SpaceTime.Initializer = () => CreateHexagon(new Point(0.5, 0.5), gameSize, pieceRadius);
       }
       State = GameState.Title;
+      SpaceTime.BoundsViolated += SpaceTime_BoundsViolated;
     }
 
     /// <summary>
@@ -56,9 +57,6 @@ namespace ChainPop.Simulation
 
     public void Start()
     {
-      // This subscribes again on every call, including Resume, so each resume adds one more
-      // handler.
-      SpaceTime.BoundsViolated += SpaceTime_BoundsViolated;
       SpaceTime.StartTime();
       SetState(GameState.Started);
     }

@@ -175,8 +175,7 @@ namespace ChainPop.Simulation
             double angleInRadians = angle * Math.PI / 180;
             Vector vector0 = vector;
             vector0.Normalize();
-            // Acos returns only 0..pi, so the sign of Y is not recovered when taking the angle.
-            double vectorAngle = Math.Acos(vector0.X);
+            double vectorAngle = Math.Atan2(vector0.Y, vector0.X);
 
             double newAngle = vectorAngle + angleInRadians;
             var newVector0 = new Vector(Math.Cos(newAngle), Math.Sin(newAngle));
@@ -299,10 +298,9 @@ namespace ChainPop.Simulation
 
 
         /// <summary>
-        /// Static, so the centring drift computed in one tick is applied in the next and shared by
-        /// every instance.
+        /// The centring drift computed in one tick is applied in the next.
         /// </summary>
-        private static Vector? _offset = null;
+        private Vector? _offset = null;
         
         double GrowingSine(double x)
         {
@@ -375,21 +373,19 @@ namespace ChainPop.Simulation
                     Limit(piece);
 
             }
-            // With no pieces count is 0 and the mean is NaN, which then enters _offset.
+            // An empty board has no mean, so it gives no offset.
             int count = _bspTree.Items.Count;
             double dx = Center.X - (p.X/count);
             double dy = Center.Y - (p.Y/count);
 
-            _offset = new Vector(dx, dy);
+            _offset = count == 0 ? (Vector?)null : new Vector(dx, dy);
             for (int i = 0; i < _particles.Count; i++)
             {
                 MortalParticle particle = _particles[i];
                 if (particle.Born > Tick) continue;
                 ApplyFriction(particle);
                 Displace(particle);
-                // Removing at i without stepping back skips the particle that shifts into slot i
-                // until next tick.
-                if (particle.IsDead) _particles.RemoveAt(i);
+                if (particle.IsDead) _particles.RemoveAt(i--);
             }
             Tick++;
             // Wraps to 0 one step before the maximum.
