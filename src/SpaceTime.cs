@@ -429,6 +429,7 @@ namespace ChainPop.Simulation
                             var adj = FindAdjacent(piece);
                             foreach (var p in adj)
                             {
+                                if (extra.Contains(p)) continue;
                                 extra.Add(p);
                                 // Index 0 is passed for neighbours blown up by a mine.
                                 PopPiece(p, 0);

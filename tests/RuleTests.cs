@@ -48,6 +48,9 @@ namespace ChainPop.Simulation.Tests
       Assert.Equal(3, result.RemoveCount);
       Assert.Equal(75, result.Score);
       Assert.Equal(new[] { far }, spaceTime.BspTree.Items);
+
+      Piece mine2 = At(0.62, 0.45, PieceTypes.Mine), shared = At(0.56, 0.3, 1);
+      Assert.Equal(75, Board(mine, mine2, shared).Remove(mine).Score);
     }
 
     [Fact]
