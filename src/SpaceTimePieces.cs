@@ -76,23 +76,20 @@ namespace ChainPop.Simulation
       double radius = a.Radius + b.Radius;
       double radiusSquared = radius * radius;
 
-      bool isOverlapping = DistanceSquared(a, b) < radiusSquared;
-      return isOverlapping;
+      return DistanceSquared(a, b) < radiusSquared;
     }
 
     /// <summary>
-    /// The names left and right are swapped, but the test is still right: the whole circle must lie
-    /// strictly inside rect.
+    /// The whole circle must lie strictly inside rect.
     /// </summary>
     public static bool IsInside(Piece item, Rect rect)
     {
-      double left = item.Center.X + item.Radius;
-      double right = item.Center.X - item.Radius;
+      double right = item.Center.X + item.Radius;
+      double left = item.Center.X - item.Radius;
       double top = item.Center.Y - item.Radius;
       double bottom = item.Center.Y + item.Radius;
 
-      bool inside = left < rect.Right && right > rect.Left && top > rect.Top && bottom < rect.Bottom;
-      return inside;
+      return right < rect.Right && left > rect.Left && top > rect.Top && bottom < rect.Bottom;
     }
 
     /// <summary>
@@ -103,13 +100,12 @@ namespace ChainPop.Simulation
     {
       double tolerance = item.Radius * 2;
 
-      double left = item.Center.X + item.Radius;
-      double right = item.Center.X - item.Radius;
+      double right = item.Center.X + item.Radius;
+      double left = item.Center.X - item.Radius;
       double top = item.Center.Y - item.Radius;
       double bottom = item.Center.Y + item.Radius;
 
-      bool inside = left <= rect.Right + tolerance && right >= rect.Left - tolerance && top >= rect.Top - tolerance && bottom <= rect.Bottom + tolerance;
-      return inside;
+      return right <= rect.Right + tolerance && left >= rect.Left - tolerance && top >= rect.Top - tolerance && bottom <= rect.Bottom + tolerance;
 
     }
 
@@ -118,8 +114,7 @@ namespace ChainPop.Simulation
       double dx = a.Center.X - b.Center.X;
       double dy = a.Center.Y - b.Center.Y;
 
-      double result = dx * dx + dy * dy;
-      return result;
+      return dx * dx + dy * dy;
     }
 
     public static double Distance(Piece a, Piece b)
@@ -127,8 +122,7 @@ namespace ChainPop.Simulation
       double dx = a.Center.X - b.Center.X;
       double dy = a.Center.Y - b.Center.Y;
 
-      double result = Math.Sqrt(dx * dx + dy * dy);
-      return result;
+      return Math.Sqrt(dx * dx + dy * dy);
     }
 
     public static double Distance(Point a, Point b)
@@ -136,8 +130,7 @@ namespace ChainPop.Simulation
       double dx = a.X - b.X;
       double dy = a.Y - b.Y;
 
-      double result = Math.Sqrt(dx * dx + dy * dy);
-      return result;
+      return Math.Sqrt(dx * dx + dy * dy);
     }
 
     public static double Speed(Piece item)
@@ -145,8 +138,7 @@ namespace ChainPop.Simulation
       double vx = item.Vector.X;
       double vy = item.Vector.Y;
 
-      double result = Math.Sqrt(vx * vx + vy * vy);
-      return result;
+      return Math.Sqrt(vx * vx + vy * vy);
     }
   }
 }
