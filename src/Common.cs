@@ -18,8 +18,7 @@ namespace ChainPop.Simulation
     {
       // A mine comes up about once in 250 pieces. The second draw from Rnd only happens when the
       // first is not a mine, so the order of draws matters for reproducibility.
-      Piece p = new Piece(spaceTime) { Center = center, Radius = radius, Vector = velocity, Type = Rnd.Next(250) == 1 ? PieceTypes.Mine : Rnd.Next(5) };
-      return p;
+      return new Piece(spaceTime) { Center = center, Radius = radius, Vector = velocity, Type = Rnd.Next(250) == 1 ? PieceTypes.Mine : Rnd.Next(5) };
     }
   }
 }

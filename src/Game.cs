@@ -14,13 +14,11 @@ namespace ChainPop.Simulation
 
     public Game(int gameSize)
     {
-      {
-        SpaceTime = new SpaceTime(gameSize);
-        // This fits the longest row of 2n-1 pieces into 0.65 of the unit square. For example,
-        // gameSize 5 gives a radius of 0.65/9/2, about 0.036.
-        double pieceRadius = 0.65 / (gameSize * 2 - 1) / 2;
-        SpaceTime.Initializer = () => CreateHexagon(new Point(0.5, 0.5), gameSize, pieceRadius);
-      }
+      SpaceTime = new SpaceTime(gameSize);
+      // This fits the longest row of 2n-1 pieces into 0.65 of the unit square. For example,
+      // gameSize 5 gives a radius of 0.65/9/2, about 0.036.
+      double pieceRadius = 0.65 / (gameSize * 2 - 1) / 2;
+      SpaceTime.Initializer = () => CreateHexagon(new Point(0.5, 0.5), gameSize, pieceRadius);
       State = GameState.Title;
       SpaceTime.BoundsViolated += SpaceTime_BoundsViolated;
     }

@@ -16,8 +16,7 @@ namespace ChainPop.Simulation
     {
       get
       {
-        Color c = Color.FromArgb(GetAlpha(), _color.R, _color.G, _color.B);
-        return c;
+        return Color.FromArgb(GetAlpha(), _color.R, _color.G, _color.B);
       }
     }
 
@@ -57,8 +56,7 @@ namespace ChainPop.Simulation
       }
 
       double percent = 1 - age / (double)LifeSpan;
-      byte a = (byte)(255 * percent);
-      return a;
+      return (byte)(255 * percent);
     }
   }
 }

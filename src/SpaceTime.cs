@@ -194,8 +194,8 @@ namespace ChainPop.Simulation
             Point collisionPoint = p1.Center + (p2.Center - p1.Center)/2;
             Vector v1 = collisionPoint - p1.Center;
             Vector v2 = collisionPoint - p2.Center;
-            double angle1 = ((90d - Vector.AngleBetween(v1, p1.Vector)))*2;
-            double angle2 = ((90d - Vector.AngleBetween(v2, p2.Vector)))*2;
+            double angle1 = (90d - Vector.AngleBetween(v1, p1.Vector))*2;
+            double angle2 = (90d - Vector.AngleBetween(v2, p2.Vector))*2;
 
             // Halves the energy loss: Restitution 0.45 gives 1 - 0.55/2 = 0.725.
             double coefficient = 1 - (1 - Restitution)/2;
@@ -249,28 +249,28 @@ namespace ChainPop.Simulation
                 substitute.Center = new Point(Extent.Right, c.Center.Y);
                 
                 Separate(c, substitute);
-                x = -x*1;
+                x = -x;
             }
             if (left < Extent.Left)
             {
                 substitute.Center = new Point(Extent.Left, c.Center.Y);
 
                 Separate(c, substitute);
-                x = -x*1;
+                x = -x;
             }
             if (top < Extent.Top)
             {
                 substitute.Center = new Point(c.Center.X, Extent.Top);
 
                 Separate(c, substitute);
-                y = -y*1;
+                y = -y;
             }
             if (bottom > Extent.Bottom)
             {
                 substitute.Center = new Point(c.Center.X ,Extent.Bottom);
 
                 Separate(c, substitute);
-                y = -y*1;
+                y = -y;
             }
             c.Vector = new Vector(x, y);
         }
@@ -305,7 +305,7 @@ namespace ChainPop.Simulation
         double GrowingSine(double x)
         {
             // Tick 3000 maps to x = 0; the rate factor grows over time as the wave swings.
-            x = (x + -3000)/1000;
+            x = (x - 3000)/1000;
             double sineV = 1 - ((Math.Sin(x + Math.PI/2) + 1)*(1 + x/100)*.35);
             return sineV;
         }

@@ -64,13 +64,12 @@ namespace ChainPop.Simulation
     /// </summary>
     private Rect GetLeft()
     {
-      double f;
       if (Partition.Width >= Partition.Height)
       {
-        return new Rect(Partition.X, Partition.Y, f = Partition.Width / 2, Partition.Height);
+        return new Rect(Partition.X, Partition.Y, Partition.Width / 2, Partition.Height);
       }
 
-      return new Rect(Partition.X, Partition.Y, Partition.Width, f = Partition.Height / 2);
+      return new Rect(Partition.X, Partition.Y, Partition.Width, Partition.Height / 2);
     }
 
     private Rect GetRight()
