@@ -10,9 +10,9 @@ namespace ChainPop.Simulation
       AddRange(pieces.Select(Artefact.FromPiece));
     }
 
-    public void AddMortalParticles(IEnumerable<MortalParticle> particle)
+    public void AddMortalParticles(IEnumerable<MortalParticle> particles)
     {
-      AddRange(particle.Select(Artefact.FromMortalParticle));
+      AddRange(particles.Select(Artefact.FromMortalParticle));
     }
 
     /// <summary>

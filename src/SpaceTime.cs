@@ -173,13 +173,13 @@ namespace ChainPop.Simulation
             if (Math.Abs(vector.Length) < Geometry.Tolerance) return vector;
 
             double angleInRadians = angle * Math.PI / 180;
-            Vector vector0 = vector;
-            vector0.Normalize();
-            double vectorAngle = Math.Atan2(vector0.Y, vector0.X);
+            Vector direction = vector;
+            direction.Normalize();
+            double vectorAngle = Math.Atan2(direction.Y, direction.X);
 
             double newAngle = vectorAngle + angleInRadians;
-            var newVector0 = new Vector(Math.Cos(newAngle), Math.Sin(newAngle));
-            var newVector = Vector.Multiply(newVector0, vector.Length);
+            var newDirection = new Vector(Math.Cos(newAngle), Math.Sin(newAngle));
+            var newVector = Vector.Multiply(newDirection, vector.Length);
             if (double.IsNaN(newVector.Y) || double.IsNaN(newVector.X)) Debugger.Break();
             return newVector;
         }
@@ -540,10 +540,10 @@ namespace ChainPop.Simulation
                     if (distance > radius) continue;
                     double normalized = (1 - distance);
                     double computedForce = force*normalized;
-                    Vector force_vector = Point.Subtract(piece.Center, epicenter);
-                    force_vector.Normalize();
-                    force_vector = Vector.Multiply(force_vector, computedForce);
-                    piece.Vector = Vector.Add(piece.Vector, force_vector);
+                    Vector forceVector = Point.Subtract(piece.Center, epicenter);
+                    forceVector.Normalize();
+                    forceVector = Vector.Multiply(forceVector, computedForce);
+                    piece.Vector = Vector.Add(piece.Vector, forceVector);
                 }
             }
 
