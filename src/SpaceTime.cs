@@ -306,8 +306,7 @@ namespace ChainPop.Simulation
         {
             // Tick 3000 maps to x = 0; the rate factor grows over time as the wave swings.
             x = (x - 3000)/1000;
-            double sineV = 1 - ((Math.Sin(x + Math.PI/2) + 1)*(1 + x/100)*.35);
-            return sineV;
+            return 1 - ((Math.Sin(x + Math.PI/2) + 1)*(1 + x/100)*.35);
         }
         /// <summary>
         /// Ticks between spawns: 30 times the wave, floored at 2 so pieces never come every tick.
